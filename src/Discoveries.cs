@@ -6,7 +6,8 @@
  * world and offset methods all go through that class. Positions come from FloatingOriginManager
  * globe coordinates, with x used as longitude and z as latitude. An island counts as numbered only
  * when Refs.islands holds that exact transform at its index, which is checked through
- * RegisteredIsland.
+ * RegisteredIsland. The file also holds IslandLandfalls, which decides which landfalls are
+ * worth a line, and WorldInfo, the world a recording was made in.
  */
 using System;
 using System.Collections.Generic;
@@ -648,5 +649,165 @@ namespace VoyageRecorder
             }
             return recovery ?? (many ? null : result);
         }
+    }
+
+    /// <summary>
+    /// Decides which landfalls are worth a line: the first island underfoot after arriving
+    /// somewhere, and walking onto a different one. Pure bookkeeping, driven by
+    /// Discoveries.ConfirmLandfall.
+    /// </summary>
+    internal sealed class IslandLandfalls
+    {
+        // The island most recently confirmed as standing on, and whether this visit has
+        // already been reported.
+        private int? currentIsland;
+        private bool currentVisitRecorded;
+
+        // A new island only counts once it has been seen underfoot twice in a row.
+        private int? pendingIsland;
+
+        // Where the current stay's landfall was written, as globe longitude and latitude, and
+        // the island it was on. Kept only while that stay lasts, so leaving the island forgets it.
+        private int? landingIsland;
+        private double landingLon;
+        private double landingLat;
+
+        // True until the island underfoot has been looked at at least once since arrival. The
+        // first confirmation after that is a baseline rather than a landfall: coming cold into an
+        // already-generated voyage (a loaded save, or reopening the game) can only say which island
+        // the player is on - whether they walked onto it or were spawned there is not knowable, so
+        // the only safe reading is "no movement confirmed".
+        private bool needsBaseline = true;
+
+        // Start of a fresh voyage.
+        public void Reset()
+        {
+            currentIsland = null;
+            currentVisitRecorded = false;
+            landingIsland = null;
+            // This also sets needsBaseline, so the first island seen on a fresh voyage is not
+            // reported.
+            Rebaseline();
+        }
+
+        // See needsBaseline. Reset forgets the whole voyage; this keeps the current island
+        // and only asks for a new baseline.
+        public void Rebaseline()
+        {
+            needsBaseline = true;
+            ClearPending();
+        }
+
+        public void ObserveOffIsland()
+        {
+            // Leaving the island counts as having looked, so the next island underfoot can be a
+            // landfall rather than a baseline.
+            needsBaseline = false;
+            currentIsland = null;
+            currentVisitRecorded = false;
+            landingIsland = null;
+            ClearPending();
+        }
+
+        /// <summary>
+        /// In shallows the player is neither ashore nor off the island: not a landfall, and
+        /// no reason to forget where they were.
+        /// </summary>
+        public void ObserveShallows()
+        {
+            // Where the player was is kept. Only the pending candidate is dropped, so the next
+            // island must be seen twice again.
+            needsBaseline = false;
+            ClearPending();
+        }
+
+        public void ClearPending()
+        {
+            pendingIsland = null;
+        }
+
+        /// <summary>
+        /// True when standing on this island counts as a landfall to report.
+        /// </summary>
+        public bool ObserveIsland(int island, bool manual = false)
+        {
+            // The first look after arrival only records where the player stands and never reports
+            // by itself. If that island is the current one, its recorded flag is kept, so a visit
+            // already reported is not reported again after a rebaseline.
+            if (needsBaseline)
+            {
+                needsBaseline = false;
+                if (currentIsland != island) currentVisitRecorded = false;
+                currentIsland = island;
+            }
+            if (currentIsland == island)
+            {
+                ClearPending();
+                // Still on the current island: only a manual request reports it, and only
+                // if this visit has not been reported yet.
+                return manual && !currentVisitRecorded;
+            }
+            // A different island only counts on its second observation in a row, or at once on a
+            // manual request. For example, on island A the sequence B, B returns false and then
+            // true, while B, C, B never confirms, because each new island replaces the pending
+            // one.
+            bool confirmed = manual || pendingIsland == island;
+            pendingIsland = island;
+            return confirmed;
+        }
+
+        public void Recorded(int island, double lon, double lat)
+        {
+            // The caller reports this after writing the landfall. From then on, staying on the
+            // island reports nothing more until the player leaves.
+            currentIsland = island;
+            currentVisitRecorded = true;
+            ClearPending();
+            // Kept so FarFromLanding can tell a walk to another islet of the same island.
+            landingIsland = island;
+            landingLon = lon;
+            landingLat = lat;
+        }
+
+        /// <summary>
+        /// True when the observer stands more than <paramref name="degrees"/> (straight-line, in
+        /// globe degrees of longitude and latitude) from where this island's landfall was
+        /// written. False when no landing is known for this island: none was written during the
+        /// current stay, or the player has left it since.
+        /// </summary>
+        public bool FarFromLanding(int island, double lon, double lat, double degrees)
+        {
+            // ObserveOffIsland forgets the landing, so once Discoveries.Observe has ended a stay
+            // for being far away, the next look says false and the islet can be confirmed as a
+            // new landfall on its second sighting.
+            if (landingIsland != island) return false;
+            double east = lon - landingLon;
+            double north = lat - landingLat;
+            return Math.Sqrt(east * east + north * north) > degrees;
+        }
+    }
+
+    /// <summary>
+    /// The recording's world: whether Scrambled Seas scrambled it, and the seed and settings
+    /// it used (see Discoveries.World).
+    /// </summary>
+    internal sealed class WorldInfo
+    {
+        public bool Scrambled;
+        public int Seed;
+        public int IslandSpread;
+        public int MinArchipelagoSeparation;
+        public int MinIslandSeparation;
+        public int LonMin;
+        public int LonMax;
+        public int LatMin;
+        public int LatMax;
+        public int BorderExpander;
+        public int Scrambler;
+        public string ScrambledSeas; // the mod's package version
+        public string Layout;
+        // Each island's offset as Scrambled Seas moved it, in world metres, as x, z pairs in
+        // island order (island 1 first). Null for an unscrambled world.
+        public double[] IslandOffsets;
     }
 }

@@ -55,8 +55,11 @@ namespace VoyageRecorder
         /// difference between "unknown" and "looked, and there was none". GUID, the display
         /// name and the version string it was loaded at, because none of the three is reliably
         /// any of the others.
+        /// Climate's settings and Terra Incognita's islands are likewise omitted when not known,
+        /// as "climate" and "terraIncognita" objects.
         public static string Session(int day, double hour, string game, WorldInfo world = null,
-                                     IList<LoadedPlugin> plugins = null, RecorderKeys? keys = null)
+                                     IList<LoadedPlugin> plugins = null, RecorderKeys? keys = null,
+                                     ClimateInfo climate = null, TerraInfo terra = null)
         {
             var line = new Line("session").Int("day", day).Number("hour", hour, 4).Text("game", game);
             // Absent when the log was not given the keys it is running with.
@@ -71,7 +74,37 @@ namespace VoyageRecorder
                     loaded.Add(new Line().Text("guid", plugin.Guid).Text("name", plugin.Name).Text("version", plugin.Version));
                 line.Array("plugins", loaded);
             }
+            if (climate != null) line.Object("climate", Climate(climate));
+            if (terra != null) line.Object("terraIncognita", Terra(terra));
             return line.End();
+        }
+
+        /// A mid-voyage change of Climate's settings, written the way the session line carries
+        /// them.
+        public static string ClimateChanged(ClimateInfo climate) =>
+            new Line("climate").Object("climate", Climate(climate)).End();
+
+        /// <summary>
+        /// A setting that could not be read is left out, so this can be written as "climate":{}.
+        /// </summary>
+        static Line Climate(ClimateInfo climate) =>
+            new Line().Text("version", climate.Version)
+                .Int("yearLength", climate.YearLength)
+                .Bool("customWinds", climate.CustomWinds)
+                .Int("maxWindSpeed", climate.MaxWindSpeed);
+
+        /// <summary>
+        /// The generated islands, each with its id, name, outline and position. The islands array
+        /// is always written, as [] when there are none.
+        /// </summary>
+        static Line Terra(TerraInfo terra)
+        {
+            var islands = new List<Line>(terra.Islands.Count);
+            foreach (var island in terra.Islands)
+                islands.Add(new Line().Text("id", island.Id).Text("name", island.Name)
+                    .Text("prefab", island.Prefab).Int("yaw", island.Yaw)
+                    .Number("lat", island.Lat, 7).Number("lon", island.Lon, 7));
+            return new Line().Text("version", terra.Version).Int("seed", terra.Seed).Array("islands", islands);
         }
 
         /// A mid-voyage change of the chosen inputs. The rows around it say under which keys
@@ -106,7 +139,9 @@ namespace VoyageRecorder
                 .Int("borderExpander", world.BorderExpander)
                 .Int("scrambler", world.Scrambler)
                 .Text("scrambledSeas", world.ScrambledSeas)
-                .Text("layout", world.Layout);
+                .Text("layout", world.Layout)
+                // x, z pairs in world metres, to the centimetre; left out when not known.
+                .Numbers("islandOffsets", world.IslandOffsets, 2);
         }
 
         public static string Position(Reading reading) =>
@@ -146,6 +181,7 @@ namespace VoyageRecorder
                 .Number("knots", reading.Knots, 1)
                 .Number("windFrom", reading.WindFrom, 1)
                 .Number("windKnots", reading.WindKnots, 1)
+                .Number("windSpeed", reading.WindSpeed, 1)
                 .Int("hull", reading.Hull);
 
         /// One port the boat has tied up at. The port's own position plus the boat's lat/lon
@@ -179,12 +215,28 @@ namespace VoyageRecorder
         /// </summary>
         public static string Mission(MissionHint mission) =>
             new Line("mission").Int("day", mission.Day).Number("hour", mission.Hour, 4)
+                .Text("source", mission.Source)
                 .Text("origin", mission.Origin).Int("originIsland", mission.OriginIsland)
                 .Number("originLat", mission.OriginLat, 7).Number("originLon", mission.OriginLon, 7)
                 .Text("destination", mission.Destination).Int("destinationIsland", mission.DestinationIsland)
                 .Number("heading", mission.Heading, 4).Int("points", mission.Points)
                 .Number("approxLat", mission.ApproxLat, 6).Number("approxLon", mission.ApproxLon, 6)
                 .Int("decimals", mission.Decimals).Int("miles", mission.Miles)
+                .End();
+
+        /// <summary>
+        /// A navigator's fix. Lat and lon are the navigator's reading, already rounded by
+        /// QuarterDegree, and either is left out when only the other was taken. Error is how many
+        /// degrees the fix can be off. The player's own reading at that moment is nested as
+        /// "reading", with the same fields a position line has.
+        /// </summary>
+        public static string Fix(NavigatorFix fix) =>
+            new Line("fix").Int("day", fix.Day).Number("hour", fix.Hour, 4)
+                .Text("tool", fix.Tool)
+                .Number("lat", fix.Lat, 7).Number("lon", fix.Lon, 7)
+                .Number("error", fix.Error, 3)
+                .Text("navigator", fix.Navigator).Text("sky", fix.Sky)
+                .Object("reading", ReadingFields(new Line(), fix.Details))
                 .End();
 
         /// <summary>
@@ -276,6 +328,57 @@ namespace VoyageRecorder
             return (int)Math.Round(degrees / step) % points * step;
         }
 
+        /// <summary>A position rounded to the nearest quarter degree, as a navigator gives it.</summary>
+        public static double QuarterDegree(double degrees) => Math.Round(degrees * 4.0) / 4.0;
+
+        /// <summary>
+        /// A navigation method's name as the log writes it: lower case, with a dash where a new
+        /// word starts, so "Sextant" becomes "sextant" and "DeadReckoning" "dead-reckoning", the
+        /// same form as the "terra-incognita" landfall source. Null stays null.
+        /// </summary>
+        public static string ToolName(string method)
+        {
+            if (method == null) return null;
+            var name = new System.Text.StringBuilder(method.Length + 4);
+            for (var i = 0; i < method.Length; i++)
+            {
+                // A capital after a lower-case letter or a digit starts a new word.
+                if (i > 0 && char.IsUpper(method[i]) && char.IsLetterOrDigit(method[i - 1]) && !char.IsUpper(method[i - 1]))
+                    name.Append('-');
+                name.Append(char.ToLowerInvariant(method[i]));
+            }
+            return name.ToString();
+        }
+
+        /// <summary>
+        /// How many degrees a navigator's fix can be off: 1 / skill, so a skill of 1 or less gives
+        /// a whole degree, 2 half a degree, 4 a quarter, and 8 or more 0.125. That is the floor,
+        /// because a fix rounded to the nearest quarter degree can already be 0.125 off.
+        /// </summary>
+        public static double NavigatorError(int skill) => Math.Max(0.125, 1.0 / Math.Max(1, skill));
+
+        /// <summary>
+        /// The sky and time of day a fix was taken under, from the sun's elevation in degrees:
+        /// "night" below -6 (where civil twilight ends), "dawn twilight" or "dusk twilight" from -6
+        /// up to the horizon, before noon or from noon on, and "day" above it. Fog adds " fog", as
+        /// in "night fog" or "dawn twilight fog".
+        /// </summary>
+        public static string SkyTimeLabel(double elevation, double hour, bool fog)
+        {
+            var label = elevation < -6.0 ? "night"
+                : elevation < 0.0 ? (hour < 12.0 ? "dawn twilight" : "dusk twilight")
+                : "day";
+            return fog ? label + " fog" : label;
+        }
+
+        /// <summary>
+        /// The wind speed as the boat's anemometer shows it: the wind's magnitude in the game's
+        /// own units as it is, or times 1.944 in knots when the knots conversion is on. Rounded to
+        /// a tenth, as the log writes wind.
+        /// </summary>
+        public static double AnemometerScale(double magnitude, bool knots) =>
+            Math.Round(knots ? magnitude * KnotsPerMetrePerSecond : magnitude, 1);
+
         /// <summary>
         /// end is exclusive, and an empty range counts as not digits.
         /// </summary>
@@ -350,6 +453,31 @@ namespace VoyageRecorder
             public Line Text(string name, string value)
             {
                 if (!string.IsNullOrEmpty(value)) Name(name).Append(Quote(value));
+                return this;
+            }
+
+            public Line Bool(string name, bool? value)
+            {
+                if (value != null) Name(name).Append(value.Value ? "true" : "false");
+                return this;
+            }
+
+            /// <summary>An array of numbers, each rounded the way Number rounds one; left out when
+            /// null, written as [] when empty.</summary>
+            public Line Numbers(string name, IEnumerable<double> values, int decimals)
+            {
+                if (values == null) return this;
+                var array = Name(name).Append('[');
+                var first = true;
+                foreach (var value in values)
+                {
+                    if (!first) array.Append(',');
+                    first = false;
+                    var rounded = Math.Round(value, decimals);
+                    if (rounded == 0) rounded = 0;
+                    array.Append(rounded.ToString("0." + new string('#', decimals), Invariant));
+                }
+                array.Append(']');
                 return this;
             }
 

@@ -18,7 +18,7 @@ namespace VoyageRecorder
         const float Gap = 8f;
 
         /// <summary>What each marker is asked to record, in the order the menu shows it.</summary>
-        internal static readonly (string Key, string Label)[] Choices =
+        internal static readonly (string Id, string Label)[] Choices =
         {
             ("race-start", "Race start"),
             ("race-checkpoint", "Race checkpoint"),
@@ -82,7 +82,7 @@ namespace VoyageRecorder
             {
                 // Close runs before choose. If the callback opens the note box and frees the
                 // cursor, closing afterwards would lock the mouse again under the open box.
-                if (GUI.Button(new Rect(12f, y, Width - 24f, ButtonHeight), choice.Label)) { Close(); choose(choice.Key); return; }
+                if (GUI.Button(new Rect(12f, y, Width - 24f, ButtonHeight), choice.Label)) { Close(); choose(choice.Id); return; }
                 y += ButtonHeight + Gap;
             }
             if (undoLabel != null)

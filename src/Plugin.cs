@@ -29,7 +29,7 @@ namespace VoyageRecorder
     /// </summary>
     [BepInPlugin(Id, "Voyage Recorder", Version)]
     [BepInDependency("com.crewauthor.virtualcrew", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.climateauthor.climate", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.pridalio.climate", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -1232,7 +1232,7 @@ namespace VoyageRecorder
         /// For island places, a recorded visit to that island number within 0.35 game hours of the
         /// point counts as a hit regardless of position. Otherwise the distance test below decides.
         /// </summary>
-        private static bool PointAtPlace(ParsedPoint point, ChartroomCatalog.CoursePlace place, List<ParsedVisit> visits)
+        internal static bool PointAtPlace(ParsedPoint point, ChartroomCatalog.CoursePlace place, List<ParsedVisit> visits)
         {
             if (place == null)
             {

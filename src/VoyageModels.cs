@@ -5,6 +5,7 @@
  * longitude.
  */
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace VoyageRecorder
@@ -142,6 +143,43 @@ namespace VoyageRecorder
         /// </summary>
         public double? OffsetLat;
         public double? OffsetLon;
+    }
+
+    /// <summary>
+    /// The Climate mod's settings that bear on a voyage, as Discoveries.Climate reads them. Each
+    /// setting is null when it could not be read; Version is null when the mod gives none.
+    /// </summary>
+    internal sealed class ClimateInfo
+    {
+        public string Version;
+        public int? YearLength;
+        public bool? CustomWinds;
+        public int? MaxWindSpeed;
+    }
+
+    /// <summary>
+    /// The islands Terra Incognita generated for this game, with its version and seed; the seed is
+    /// null when the save does not hold one.
+    /// </summary>
+    internal sealed class TerraInfo
+    {
+        public string Version;
+        public int? Seed;
+        public List<TerraIsland> Islands = new List<TerraIsland>();
+    }
+
+    /// <summary>
+    /// One generated island: its object name as Id, the name without the mod's prefix, the prefab
+    /// and yaw its outline came from (null when unknown), and its globe position.
+    /// </summary>
+    internal sealed class TerraIsland
+    {
+        public string Id;
+        public string Name;
+        public string Prefab;
+        public int? Yaw;
+        public double Lat;
+        public double Lon;
     }
 
 }

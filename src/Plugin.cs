@@ -831,8 +831,8 @@ namespace VoyageRecorder
             // Selecting a race starts recording when it is off, so race markers can be written.
             // The first Update passes no port events and only places the player on the course.
             if (course == null) return;
-            ActiveRace.Select(course);
             if (!recording && CanRead) StartRecording();
+            ActiveRace.Select(course);
             if (CanRead)
             {
                 Vector3 globe = PlayerGlobe();

@@ -215,11 +215,11 @@ namespace VoyageRecorder
                 if (type == "landfall")
                 {
                     // A landfall entry only adds to VisitedIslands. It creates no visit and no
-                    // point, and negative island numbers are ignored.
-                    int? island = SimpleJson.Int(entry, "island");
-                    if (island.HasValue && island.Value >= 0)
+                    // point, and ids that are not island numbers are ignored.
+                    int island;
+                    if (int.TryParse(SimpleJson.Str(entry, "islandId", null), out island) && island >= 0)
                     {
-                        log.VisitedIslands.Add(island.Value);
+                        log.VisitedIslands.Add(island);
                     }
                 }
             }

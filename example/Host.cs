@@ -180,6 +180,9 @@ namespace ExampleHost
         //   sleep [tavern] / wake           in a tavern the player lies in a bed, off the ground
         //   missions <from> <to> [...]      a mission list shown, one mission per pair of islands
         //   click <text> / type <text>      a GUI control clicked / text typed ("quotes" keep spaces)
+        //                                   into the focused field, else the first drawn
+        //   type @<control name> <text>     text typed into the field of that control name, as
+        //                                   after a click into it (type @StopName Siren Song)
         //   activate <object name>          the nearest such object's GoPointerButton clicked
         //   set [@guid] <Section>/<Key> = <value>
         //                                   a setting changed through its ConfigFile
@@ -261,8 +264,17 @@ namespace ExampleHost
                     if (!Driver.Click(Text(rest))) Out.WriteLine("[host] nothing drawn to click: " + Text(rest));
                     break;
                 case "type":
-                    if (!Driver.Type(Text(rest))) Out.WriteLine("[host] no text field took the text");
+                {
+                    string field = null;
+                    if (rest.StartsWith("@", StringComparison.Ordinal))
+                    {
+                        int end = rest.IndexOf(' ');
+                        field = end < 0 ? rest.Substring(1) : rest.Substring(1, end - 1);
+                        rest = end < 0 ? "" : rest.Substring(end + 1).Trim();
+                    }
+                    if (!Driver.Type(Text(rest), field)) Out.WriteLine("[host] no text field took the text");
                     break;
+                }
                 case "activate":
                     Activate(rest);
                     break;

@@ -622,7 +622,7 @@ namespace VoyageRecorder
             y += Row + Gap;
         }
 
-        // A labelled text field on a row of its own, named for Driver.Type and focus.
+        // A labelled text field on a row of its own, named so that it can take focus.
         string Field(string label, string name, string value)
         {
             Text(label, 100f);

@@ -20,12 +20,9 @@ public class Mission
 
 public class MissionListUI : MonoBehaviour
 {
-    // The missions the list shows now.
-    public Mission[] shownMissions;
-
+    // Not inlined, so a patch on it runs whenever a list is shown.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisplayMissions(Mission[] missions)
     {
-        shownMissions = missions;
     }
 }

@@ -3,24 +3,21 @@
  * /login/oauth/access_token), its device page (GET /login/device) and the two REST API calls the
  * client makes (GET /user, POST /repos/example-owner/sailwind-chartroom-voyages/issues).
  *
- * The device endpoints read a JSON or form body and answer JSON when Accept asks for it, else a
- * form-encoded body, as GitHub does. No one types the user code anywhere: every device code answers
- * authorization_pending for its first PendingPolls polls, then expired_token when it is marked
- * expired (Expire, a client_id of ExpiredClientId, or its 900 seconds gone), access_denied when
- * marked denied (Deny, a client_id of DeniedClientId), else an access token for Login. Like
- * GitHub, the token endpoint reports these and its other OAuth errors with status 200 and an
- * error field. The API calls need a User-Agent and a token issued here; issues also need the
- * public_repo scope, and each issue taken is kept in Issues.
+ * The device endpoints read a JSON body and answer JSON, as the client asks. No one types the
+ * user code anywhere: every device code answers authorization_pending for its first PendingPolls
+ * polls, then expired_token when asked for with a client_id of ExpiredClientId or its 900 seconds
+ * are gone, else an access token for Login. Like GitHub, the token endpoint reports these and its
+ * other OAuth errors with status 200 and an error field. The API calls need a User-Agent and a
+ * token issued here; issues also need the public_repo scope, and each issue taken is kept in
+ * Issues.
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Web;
 
 namespace ChartroomStandIn
 {
@@ -28,8 +25,6 @@ namespace ChartroomStandIn
     {
         /// <summary>Device codes asked for with this client_id expire after their pending polls.</summary>
         public const string ExpiredClientId = "stand-in-expired";
-        /// <summary>Device codes asked for with this client_id are denied after their pending polls.</summary>
-        public const string DeniedClientId = "stand-in-denied";
         public const string IssuesPath = "/repos/example-owner/sailwind-chartroom-voyages/issues";
         private const string DeviceGrantType = "urn:ietf:params:oauth:grant-type:device_code";
         private const int DeviceCodeSeconds = 900;
@@ -51,7 +46,6 @@ namespace ChartroomStandIn
             public DateTime ExpiresAt;
             public int Polls;
             public bool Expired;
-            public bool Denied;
             public string Token;
         }
 
@@ -83,28 +77,6 @@ namespace ChartroomStandIn
             get { lock (gate) { return issues.ToArray(); } }
         }
 
-        /// <summary>Marks a device code, given by its device code or user code, expired. False when unknown.</summary>
-        public bool Expire(string code)
-        {
-            lock (gate)
-            {
-                DeviceGrant grant = FindGrant(code);
-                if (grant != null) grant.Expired = true;
-                return grant != null;
-            }
-        }
-
-        /// <summary>Marks a device code, given by its device code or user code, denied. False when unknown.</summary>
-        public bool Deny(string code)
-        {
-            lock (gate)
-            {
-                DeviceGrant grant = FindGrant(code);
-                if (grant != null) grant.Denied = true;
-                return grant != null;
-            }
-        }
-
         /// <summary>Forgets every token issued so far, as when the player revokes the app on GitHub.</summary>
         public void RevokeTokens()
         {
@@ -112,16 +84,6 @@ namespace ChartroomStandIn
             {
                 tokens.Clear();
             }
-        }
-
-        private DeviceGrant FindGrant(string code)
-        {
-            foreach (DeviceGrant grant in grants.Values)
-            {
-                if (grant.DeviceCode == code || string.Equals(grant.UserCode, code, StringComparison.OrdinalIgnoreCase))
-                    return grant;
-            }
-            return null;
         }
 
         // --- device flow ----------------------------------------------------------
@@ -143,13 +105,12 @@ namespace ChartroomStandIn
                 Scope = Field(fields, "scope") ?? "",
                 ExpiresAt = DateTime.UtcNow.AddSeconds(DeviceCodeSeconds),
                 Expired = clientId == ExpiredClientId,
-                Denied = clientId == DeniedClientId,
             };
             lock (gate)
             {
                 grants[grant.DeviceCode] = grant;
             }
-            return OAuth(request, new Dictionary<string, object>
+            return Json(200, new Dictionary<string, object>
             {
                 { "device_code", grant.DeviceCode },
                 { "user_code", grant.UserCode },
@@ -168,22 +129,20 @@ namespace ChartroomStandIn
             if (string.IsNullOrWhiteSpace(clientId))
                 return Json(400, new { message = "client_id is missing." });
             if (Field(fields, "grant_type") != DeviceGrantType)
-                return OAuthError(request, "unsupported_grant_type", "The grant type must be " + DeviceGrantType + ".");
+                return OAuthError("unsupported_grant_type", "The grant type must be " + DeviceGrantType + ".");
             lock (gate)
             {
                 string deviceCode = Field(fields, "device_code");
                 DeviceGrant grant = deviceCode != null && grants.TryGetValue(deviceCode, out DeviceGrant g) ? g : null;
                 if (grant == null)
-                    return OAuthError(request, "incorrect_device_code", "The device_code provided is not valid.");
+                    return OAuthError("incorrect_device_code", "The device_code provided is not valid.");
                 if (grant.ClientId != clientId)
-                    return OAuthError(request, "incorrect_client_credentials", "The client_id is not the one the device code was issued to.");
+                    return OAuthError("incorrect_client_credentials", "The client_id is not the one the device code was issued to.");
                 grant.Polls++;
                 if (grant.Polls <= Math.Max(1, PendingPolls))
-                    return OAuthError(request, "authorization_pending", "The authorization request is still pending.");
+                    return OAuthError("authorization_pending", "The authorization request is still pending.");
                 if (grant.Expired || DateTime.UtcNow >= grant.ExpiresAt)
-                    return OAuthError(request, "expired_token", "The device_code has expired.");
-                if (grant.Denied)
-                    return OAuthError(request, "access_denied", "The authorization request was denied.");
+                    return OAuthError("expired_token", "The device_code has expired.");
                 // Later polls of a granted code answer the same token again.
                 if (grant.Token == null)
                 {
@@ -191,7 +150,7 @@ namespace ChartroomStandIn
                         "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 36);
                     tokens[grant.Token] = new TokenInfo { Login = Login, Scope = grant.Scope };
                 }
-                return OAuth(request, new Dictionary<string, object>
+                return Json(200, new Dictionary<string, object>
                 {
                     { "access_token", grant.Token },
                     { "token_type", "bearer" },
@@ -204,29 +163,16 @@ namespace ChartroomStandIn
         {
             return new Reply(200, "text/plain; charset=utf-8",
                 "Stand-in for GitHub's device page: no code needs entering here. Each device code is granted after " +
-                Math.Max(1, PendingPolls) + " pending poll(s) unless it is marked expired or denied.");
+                Math.Max(1, PendingPolls) + " pending poll(s) unless it has expired.");
         }
 
-        private Reply OAuthError(HttpListenerRequest request, string error, string description)
+        private static Reply OAuthError(string error, string description)
         {
-            return OAuth(request, new Dictionary<string, object>
+            return Json(200, new Dictionary<string, object>
             {
                 { "error", error },
                 { "error_description", description },
             });
-        }
-
-        private static Reply OAuth(HttpListenerRequest request, Dictionary<string, object> values)
-        {
-            // GitHub answers its OAuth endpoints form-encoded unless the caller accepts JSON.
-            string accept = request.Headers["Accept"] ?? "";
-            if (accept.Contains("application/json", StringComparison.OrdinalIgnoreCase))
-                return Json(200, values);
-            List<string> pairs = new List<string>();
-            foreach (KeyValuePair<string, object> pair in values)
-                pairs.Add(Uri.EscapeDataString(pair.Key) + "=" +
-                          Uri.EscapeDataString(Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture)));
-            return new Reply(200, "application/x-www-form-urlencoded; charset=utf-8", string.Join("&", pairs));
         }
 
         // --- REST API -------------------------------------------------------------
@@ -359,44 +305,33 @@ namespace ChartroomStandIn
         }
 
         /// <summary>
-        /// Reads a JSON object (when Content-Type says JSON) or a form into name/value pairs,
-        /// keeping only string values. Null, with `problem` set, when the body cannot be read.
+        /// Reads a JSON object into name/value pairs, keeping only string values. Null, with
+        /// `problem` set, when the body cannot be read.
         /// </summary>
         private static Dictionary<string, string> ReadFields(HttpListenerRequest request, out string problem)
         {
             problem = null;
-            string body = ReadBody(request);
             Dictionary<string, string> fields = new Dictionary<string, string>();
-            if ((request.ContentType ?? "").Contains("json", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                try
+                using (JsonDocument doc = JsonDocument.Parse(ReadBody(request)))
                 {
-                    using (JsonDocument doc = JsonDocument.Parse(body))
+                    if (doc.RootElement.ValueKind != JsonValueKind.Object)
                     {
-                        if (doc.RootElement.ValueKind != JsonValueKind.Object)
-                        {
-                            problem = "Problems parsing JSON";
-                            return null;
-                        }
-                        foreach (JsonProperty property in doc.RootElement.EnumerateObject())
-                        {
-                            if (property.Value.ValueKind == JsonValueKind.String)
-                                fields[property.Name] = property.Value.GetString();
-                        }
+                        problem = "Problems parsing JSON";
+                        return null;
+                    }
+                    foreach (JsonProperty property in doc.RootElement.EnumerateObject())
+                    {
+                        if (property.Value.ValueKind == JsonValueKind.String)
+                            fields[property.Name] = property.Value.GetString();
                     }
                 }
-                catch (JsonException)
-                {
-                    problem = "Problems parsing JSON";
-                    return null;
-                }
-                return fields;
             }
-            NameValueCollection form = HttpUtility.ParseQueryString(body);
-            foreach (string name in form.AllKeys)
+            catch (JsonException)
             {
-                if (name != null)
-                    fields[name] = form[name];
+                problem = "Problems parsing JSON";
+                return null;
             }
             return fields;
         }

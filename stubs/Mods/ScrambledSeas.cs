@@ -1,10 +1,9 @@
 // Stand-in for the Scrambled Seas mod (com.nandbrew.scrambledseas): it moves the game's islands by offsets drawn from
 // a world seed, keeps the world's settings in its save container, gives missions a destination hint (a compass
-// heading or coordinates) and has the settings for those hints. Scramble, ApplyOffsets and Instance are the
-// stand-in's own entry points, with which a host makes a scrambled world and builds it.
+// heading or coordinates) and has the settings for those hints. Scramble and ApplyOffsets are the stand-in's own
+// entry points, with which a host makes a scrambled world and builds it.
 using System;
 using BepInEx;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace ScrambledSeas
@@ -18,23 +17,15 @@ namespace ScrambledSeas
         // The scrambled world's seed, settings and offsets, or null before a world is scrambled.
         public static SaveContainer saveContainer { get; set; }
 
-        public static Main Instance { get; private set; }
-
-        public ConfigEntry<string> destinationHint;
-        public ConfigEntry<int> ordinalDirections;
-        public ConfigEntry<int> coordinatePrecision;
-        public ConfigEntry<bool> hideMissionDistance;
-
         void Awake()
         {
-            Instance = this;
-            destinationHint = Config.Bind("Settings", "Destination Hint", "Heading",
+            Config.Bind("Settings", "Destination Hint", "Heading",
                 "What a mission shows of its destination: Heading, Coords, or anything else for nothing.");
-            ordinalDirections = Config.Bind("Settings", "Number of ordinal directions", 8,
+            Config.Bind("Settings", "Number of ordinal directions", 8,
                 "How many compass points a heading hint is given in (4, 8 or 16).");
-            coordinatePrecision = Config.Bind("Settings", "Coordinate precision", 1,
+            Config.Bind("Settings", "Coordinate precision", 1,
                 "Decimals of a coordinates hint.");
-            hideMissionDistance = Config.Bind("Settings", "Hide mission distance", false,
+            Config.Bind("Settings", "Hide mission distance", false,
                 "Leave the distance off missions.");
         }
 

@@ -1,8 +1,8 @@
 // Stand-in for the Terra Incognita mod (com.terraincognita): it adds islands generated from a seed to the game. Each
 // is an IslandHorizon with index 0 named "terra incognita <name>", tracked by IslandDistanceTracker, turned by a
 // yaw of 0, 90, 180 or 270 degrees, with a child Terrain whose data is named "<prefab>_terrain rot<yaw>" and a
-// ground collider to stand on. The seed is kept in the save's modData. Generate and Instance are the stand-in's own
-// entry points, with which a host adds the islands.
+// ground collider to stand on. The seed is kept in the save's modData. Generate is the stand-in's own entry point,
+// with which a host adds the islands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,13 +21,6 @@ namespace TerraIncognita
 
         static readonly string[] Prefabs = { "atoll", "reef", "crag", "dune" };
         static readonly string[] Syllables = { "ka", "lo", "mer", "ith", "an", "vel", "sor", "ta", "rin", "dal", "ou", "bre" };
-
-        public static TerraIncognitaPlugin Instance { get; private set; }
-
-        void Awake()
-        {
-            Instance = this;
-        }
 
         // Generates `count` islands from the seed, at sea level around `centre` (a scene position) between half of
         // `radius` and `radius` metres from it, one in each equal slice of the compass.

@@ -43,9 +43,6 @@ namespace SailwindVirtualCrew
         // The crew member who navigates; null when nobody does.
         public CrewMember Navigator { get; set; } = new CrewMember { Name = "Ines", Intelligence = 4 };
 
-        // The result recorded last, or null.
-        public NavigationResult LastResult { get; private set; }
-
         // Seeded, so a run gives the same errors each time.
         readonly System.Random random = new System.Random(7);
 
@@ -84,11 +81,10 @@ namespace SailwindVirtualCrew
             return result;
         }
 
-        // Keeps the result as the last one. Not inlined, so a patch on it runs whenever a sighting is recorded.
+        // Records a result. Not inlined, so a patch on it runs whenever a sighting is recorded.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecordNavigationResult(NavigationResult result)
         {
-            LastResult = result;
         }
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
 
         // State that Unity resets before each OnGUI pass.
@@ -21,8 +19,6 @@ namespace UnityEngine
         {
             matrix = Matrix4x4.identity;
             color = Color.white;
-            backgroundColor = Color.white;
-            contentColor = Color.white;
             enabled = true;
             nextControlName = null;
         }

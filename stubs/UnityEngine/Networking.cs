@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Networking's UnityWebRequest with its upload and download handlers: real HTTP through
 // HttpClient on a worker thread, finished when isDone turns true. When the environment variable STANDIN_WEB_BASE is
-// set (e.g. http://127.0.0.1:5123), every request goes to the same path and query at that address instead.
+// set (e.g. http://127.0.0.1:5123), every request goes to the same path and query at that address instead; when it
+// is not, every request fails at once, as one that can't connect does, so no run leaves this machine.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -153,6 +154,10 @@ namespace UnityEngine.Networking
         {
             try
             {
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("STANDIN_WEB_BASE")))
+                {
+                    throw new InvalidOperationException("STANDIN_WEB_BASE is not set");
+                }
                 using (HttpResponseMessage response = await client.SendAsync(message, cancel.Token).ConfigureAwait(false))
                 {
                     byte[] body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);

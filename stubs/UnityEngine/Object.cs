@@ -44,11 +44,6 @@ namespace UnityEngine
             StandIn.Driver.QueueDestroy(obj, t);
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            // Scenes are not unloaded here, so every object already survives.
-        }
-
         public override string ToString()
         {
             return name + " (" + GetType().FullName + ")";

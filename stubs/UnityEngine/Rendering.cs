@@ -121,12 +121,6 @@ namespace UnityEngine
         {
             floats[name] = value;
         }
-
-        public float GetFloat(string name)
-        {
-            float value;
-            return floats.TryGetValue(name, out value) ? value : 0f;
-        }
     }
 
     public enum TextureFormat
@@ -181,22 +175,12 @@ namespace UnityEngine
         public override int height { get { return h; } set { throw new NotSupportedException("Texture2D height is fixed."); } }
         public TextureFormat format { get; }
 
-        public Color GetPixel(int x, int y)
-        {
-            return pixels[Clamp(y, h) * w + Clamp(x, w)];
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && x < w && y >= 0 && y < h)
             {
                 pixels[y * w + x] = color;
             }
-        }
-
-        static int Clamp(int v, int size)
-        {
-            return v < 0 ? 0 : v >= size ? size - 1 : v;
         }
 
         // Raw bytes in the texture's format: 4 a pixel for RGBA32 and ARGB32, 3 for RGB24, 1 for Alpha8.

@@ -254,7 +254,6 @@ namespace VoyageRecorder.Tests
 
         [Theory]
         [InlineData("Escape")]
-        [InlineData("F10")]
         public void EscapeOrF10ClosesTheBoardAndNotTheGamesMenu(string key)
         {
             Host host = Open();

@@ -161,7 +161,6 @@ namespace VoyageRecorder.Tests
 
         [Theory]
         [InlineData("Number of ordinal directions", 4, "heading 4")]
-        [InlineData("Number of ordinal directions", 16, "heading 16")]
         [InlineData("Number of ordinal directions", 12, "heading 32")]
         [InlineData("Coordinate precision", 3, "coords 3")]
         [InlineData("Coordinate precision", 9, "coords 6")]

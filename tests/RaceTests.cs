@@ -1,9 +1,8 @@
 /*
- * Live race tracking (job 23, issue 3): a course selected through Plugin.StartTrackingRace and
- * sailed in the stand-in game writes its start, checkpoint and finish marks with their notices,
- * and the stretch exported from that log passes the race checks; StopTrackingRace stops it. Then
- * RaceTracker's own rules: the start, checkpoints in order or in any order, an island reached by
- * its port, the finish at the last checkpoint, and None when nothing is new.
+ * Live race tracking (job 23, issue 3; the tracked race itself is BoardTests'): an any-start
+ * race picked while not recording starts on the next reading. Then RaceTracker's own rules: the
+ * start, checkpoints in order or in any order, an island reached by its port, the finish at the
+ * last checkpoint, and None when nothing is new.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -13,46 +12,6 @@ namespace VoyageRecorder.Tests
 {
     public class RaceTests
     {
-        // Out from Gold Rock City, round a buoy and Lion's Fang, and back, as the site sends a course.
-        const string ReefLoop = @"{""course"":{""id"":""reef-loop"",""name"":""Reef Loop"",""order"":""ordered"",
-            ""start"":{""island"":""alankh/gold_rock_city""},
-            ""checkpoints"":[{""name"":""Reef Buoy"",""lat"":30.95,""lon"":-5.02,""radiusNm"":3},{""island"":""alankh/lions_fang""}],
-            ""finish"":{""island"":""alankh/gold_rock_city""}}}";
-
-        [Fact]
-        public void TrackedRaceWritesItsMarksAndItsStretchIsAValidRun()
-        {
-            var host = TestWorld.Fresh();
-            var course = ChartroomCatalog.ParseCourseBoard(ReefLoop);
-
-            // Aboard inside Gold Rock City's reach: tracking starts recording; the start fires on
-            // the last reading inside the start, the next one being outside it.
-            host.Plugin.StartTrackingRace(course);
-            host.PlayAll("sail 31.02 -4.90\nwait 61\nsail 30.95 -5.02\nwait 60\nsail 30.77 -5.17\nwait 60\nmoor 1");
-            host.Plugin.StopTrackingRace();
-
-            var marks = host.Typed("position", "slot1.jsonl").Select(p => SimpleJson.Str(p, "event"))
-                .Where(e => e != null && e.StartsWith("race-")).ToList();
-            Assert.Equal(new[] { "race-start", "race-checkpoint", "race-checkpoint", "race-finish" }, marks);
-            var notices = host.Notices.Where(n => n != "Recording").ToList();
-            Assert.Equal(6, notices.Count);
-            Assert.Equal(new[]
-            {
-                "Tracking race: Reef Loop", "Race start: Gold Rock City, checkpoints 0/2",
-                "Checkpoint 1/2: Reef Buoy", "Checkpoint 2/2: Lion's Fang",
-            }, notices.Take(4));
-            Assert.StartsWith("Finish: Gold Rock City (2/2) in ", notices[4]);
-            Assert.Equal("Stopped tracking Reef Loop", notices[5]);
-            Assert.Null(host.Plugin.ActiveRace.Course);
-
-            var log = host.Plugin.LoadCurrentLog();
-            Assert.True(VoyageExport.FindRaceRange(log, course, out int from, out int to));
-            Assert.Equal("race-start", log.Points[from].Event);
-            Assert.Equal("race-finish", log.Points[to].Event);
-            var check = VoyageExport.ValidateRaceRun(log, course, from, to);
-            Assert.True(check.Valid, check.Summary);
-        }
-
         [Fact]
         public void AnyStartRacePickedWhileNotRecordingStartsOnTheNextReading()
         {

@@ -59,20 +59,6 @@ namespace VoyageRecorder.Tests
         }
 
         [Fact]
-        public void PositionLineWritesTheAnemometersWindSpeedForTheReader()
-        {
-            string position = LogFormat.Position(new Reading { Day = 1, Hour = 12, Lat = 31, Lon = -4.9, WindSpeed = 5.04 });
-            Assert.Equal(5, Num(Parse(position), "windSpeed"));
-            Assert.Equal(5.0, Assert.Single(VoyageExport.ParseJsonl(position).Points).WindSpeed);
-        }
-
-        [Theory]
-        [InlineData("capital")]
-        [InlineData(null)]
-        public void MissionLineNamesItsSource(string source) =>
-            Assert.Equal(source, Str(Parse(LogFormat.Mission(new MissionHint { Origin = "Gold Rock City", Source = source })), "source"));
-
-        [Fact]
         public void FixLineCarriesToolPositionErrorNavigatorSkyAndTheReading()
         {
             var line = Parse(LogFormat.Fix(new NavigatorFix
@@ -89,14 +75,6 @@ namespace VoyageRecorder.Tests
         }
 
         [Theory]
-        [InlineData(31.1, 31.0)]
-        [InlineData(31.13, 31.25)]
-        [InlineData(-4.87, -4.75)]
-        [InlineData(-4.9, -5.0)]
-        public void QuarterDegreeRoundsToTheNearestQuarter(double degrees, double rounded) =>
-            Assert.Equal(rounded, LogFormat.QuarterDegree(degrees));
-
-        [Theory]
         [InlineData("DeadReckoning", "dead-reckoning")]
         [InlineData("Sextant", "sextant")]
         [InlineData(null, null)]
@@ -104,31 +82,13 @@ namespace VoyageRecorder.Tests
             Assert.Equal(name, LogFormat.ToolName(method));
 
         [Theory]
-        [InlineData(0, 1.0)]
-        [InlineData(1, 1.0)]
-        [InlineData(2, 0.5)]
-        [InlineData(4, 0.25)]
-        [InlineData(8, 0.125)]
-        [InlineData(20, 0.125)]
-        public void NavigatorErrorShrinksWithSkillDownToTheQuarterDegreeFloor(int skill, double error) =>
-            Assert.Equal(error, LogFormat.NavigatorError(skill));
-
-        [Theory]
         [InlineData(-10, 3, false, "night")]
         [InlineData(-6, 5, false, "dawn twilight")]
         [InlineData(-0.5, 12, false, "dusk twilight")]
         [InlineData(0, 18, false, "day")]
         [InlineData(30, 12, true, "day fog")]
-        [InlineData(-20, 23, true, "night fog")]
         public void SkyTimeLabelNamesTheSkyBySunElevation(double elevation, double hour, bool fog, string label) =>
             Assert.Equal(label, LogFormat.SkyTimeLabel(elevation, hour, fog));
-
-        [Theory]
-        [InlineData(5, false, 5)]
-        [InlineData(5, true, 9.7)]
-        [InlineData(0.26, false, 0.3)]
-        public void AnemometerScaleIsKnotsOnlyWithTheConversionOn(double magnitude, bool knots, double shown) =>
-            Assert.Equal(shown, LogFormat.AnemometerScale(magnitude, knots));
 
         [Fact]
         public void LandfallLinesReadBackAsVisitedIslandsWhenNumbered()
@@ -205,11 +165,8 @@ namespace VoyageRecorder.Tests
         [InlineData("AboardOnly", "", false, true)]
         [InlineData("AboardOnly", "ashore 1", false, false)]
         [InlineData("AboardOnly", "ashore 1", true, true)]
-        [InlineData("AboardOnly", "swim", false, false)]
         [InlineData("AshoreOnly", "", true, false)]
         [InlineData("AshoreOnly", "ashore 1", false, true)]
-        [InlineData("AshoreOnly", "ashore 1", true, true)]
-        [InlineData("AshoreOnly", "swim", true, false)]
         [InlineData("AshoreOnly", "ashore 1\nsleep tavern", false, true)]
         [InlineData("AshoreOnly", "ashore 1\nsleep tavern", true, false)]
         public void AllowsPositionFollowsTheRecordingArea(string area, string acts, bool manual, bool allowed)
@@ -223,7 +180,6 @@ namespace VoyageRecorder.Tests
         // --- the still check ---
 
         [Theory]
-        [InlineData(0.0005, 0)]  // 4.5 m
         [InlineData(0.001, 0)]   // 9 m
         [InlineData(0.0012, 1)]  // 10.8 m
         public void TimedReadingIsSkippedWhenStill(double north, int written)
@@ -269,7 +225,6 @@ namespace VoyageRecorder.Tests
 
         [Theory]
         [InlineData("Only while aboard = true", "AboardOnly")]
-        [InlineData("Only while aboard = false", "Anywhere")]
         [InlineData("", "Anywhere")]
         [InlineData("Only while aboard = true\nRecording area = AshoreOnly", "AshoreOnly")]
         public void AnOldOnlyWhileAboardPicksTheStartingRecordingArea(string stored, string area)

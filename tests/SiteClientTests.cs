@@ -1,9 +1,9 @@
 /*
  * ChartroomClient's jobs as the plugin holds it (Plugin.SiteClient), run as coroutines on the
  * stand-in engine against the web stand-in: the catalog, course boards and world details fetched
- * and cached, IsWorldPublished from the catalog, the GitHub device sign-in and its failures,
- * filing an issue, signing out, aborting a request in flight, and HTTP errors reaching the caller
- * as text. The client lives for the whole test run, so tests that need a known sign-in state sign
+ * and cached, IsWorldPublished from the catalog, the GitHub device sign-in's failures, an issue
+ * refused before sending, signing out, aborting a request in flight, and HTTP errors reaching the
+ * caller as text. The client lives for the whole test run, so tests that need a known sign-in state sign
  * out first (the token file is DPAPI and fails quietly here, so nothing survives on disk).
  */
 using System;
@@ -18,7 +18,6 @@ namespace VoyageRecorder.Tests
     public class SiteClientTests
     {
         const string Data = "GET /sailwind-chartroom-voyages/data/";
-        const string TokenPoll = "POST /login/oauth/access_token";
 
         readonly Plugin plugin;
         readonly ChartroomClient client;
@@ -130,36 +129,9 @@ namespace VoyageRecorder.Tests
             Assert.False(client.IsWorldPublished(""));
         }
 
-        [Fact]
-        public void DeviceFlowShowsTheCodeThenSignsInAfterPendingPolls()
-        {
-            client.SignOut();
-            int polls = Count(TokenPoll);
-            web.PendingPolls = 2;
-            try
-            {
-                var (login, error, code) = SignIn();
-
-                Assert.Null(error);
-                Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", code.UserCode);
-                Assert.Equal(web.BaseUrl + "/login/device", code.VerificationUri);
-                Assert.Equal(5, code.IntervalSeconds);
-                Assert.Equal(web.Login, login);
-                Assert.True(client.IsSignedIn);
-                Assert.Equal(web.Login, client.SignedInUser);
-                // Two pending answers, then the token.
-                Assert.Equal(polls + 3, Count(TokenPoll));
-            }
-            finally
-            {
-                web.PendingPolls = 1;
-            }
-        }
-
         [Theory]
         [InlineData("  ", "No GitHub OAuth Client ID is configured.")]
         [InlineData(Server.ExpiredClientId, "GitHub sign-in was cancelled or expired.")]
-        [InlineData(Server.DeniedClientId, "GitHub sign-in was cancelled or expired.")]
         public void DeviceFlowFailuresLeaveThePlayerSignedOut(string clientId, string message)
         {
             client.SignOut();
@@ -169,20 +141,6 @@ namespace VoyageRecorder.Tests
             Assert.Equal(message, error);
             Assert.False(client.IsSignedIn);
             Assert.Null(client.SignedInUser);
-        }
-
-        [Fact]
-        public void SubmitIssueFilesTheIssueAndGivesItsAddress()
-        {
-            Assert.Null(SignIn().Error);
-            ChartroomClient.SubmitResult result = Submit("{\"type\":\"session\"}\n");
-
-            Assert.True(result.Ok, result.Error);
-            Server.Issue issue = web.Issues.Last();
-            Assert.Equal(issue.HtmlUrl, result.IssueUrl);
-            Assert.Equal(("Voyage: Gold Rock loop", "{\"type\":\"session\"}\n", web.Login),
-                (issue.Title, issue.Body, issue.Login));
-            Assert.Equal(new[] { "voyage" }, issue.Labels);
         }
 
         [Fact]

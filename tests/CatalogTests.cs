@@ -2,11 +2,14 @@
  * ChartroomCatalog's parsers and SimpleJson on small inline JSON: rows that cannot be read are
  * skipped and gaps take their defaults; heatmap levels, cell keys, counts and spoiler cells;
  * course markers from the island table (secret islands) or coordinates (radius default); runs'
- * ranks. SimpleJson: malformed text throws.
+ * ranks. SimpleJson: a value of the wrong kind reads as null, malformed text throws, and Stringify
+ * escapes and ignores the current culture.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace VoyageRecorder.Tests
@@ -191,6 +194,25 @@ namespace VoyageRecorder.Tests
 
         // --- SimpleJson -------------------------------------------------------------
 
+        [Fact]
+        public void JsonOfTheWrongKindReadsAsNull()
+        {
+            Dictionary<string, object> o = SimpleJson.ParseObject(J(
+                "{'n':2.5,'big':3e10,'s':'7','b':'true','a':{},'o':[],'z':null}"));
+
+            Assert.Null(SimpleJson.ParseObject("[1]"));
+            Assert.Null(SimpleJson.ParseArray("{}"));
+            Assert.Equal("dflt", SimpleJson.Str(o, "n", "dflt"));
+            Assert.Equal("dflt", SimpleJson.Str(o, "z", "dflt"));
+            Assert.Null(SimpleJson.Int(o, "n"));
+            Assert.Null(SimpleJson.Int(o, "big"));
+            Assert.Null(SimpleJson.Num(o, "s"));
+            Assert.Null(SimpleJson.Bool(o, "b"));
+            Assert.Null(SimpleJson.Arr(o, "a"));
+            Assert.Null(SimpleJson.Obj(o, "o"));
+            Assert.Null(SimpleJson.Str(null, "s"));
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData("")]
@@ -205,6 +227,23 @@ namespace VoyageRecorder.Tests
         public void MalformedJsonThrows(string text)
         {
             Assert.Throws<FormatException>(() => SimpleJson.ParseObject(text == null ? null : J(text)));
+        }
+
+        [Fact]
+        public void StringifyEscapesAndWritesNumbersInvariantly()
+        {
+            CultureInfo before = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("[\"q\\\"b\\\\n\\n\\t\\u0001/é\",1.5,0.1,-7,12345678901,null,null,true]",
+                    SimpleJson.Stringify(new List<object>
+                        { "q\"b\\n\n\t\u0001/é", 1.5, 0.1f, -7, 12345678901L, double.NaN, null, true }));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = before;
+            }
         }
     }
 }

@@ -59,6 +59,14 @@ namespace VoyageRecorder.Tests
         }
 
         [Fact]
+        public void PositionLineWritesTheAnemometersWindSpeedForTheReader()
+        {
+            string position = LogFormat.Position(new Reading { Day = 1, Hour = 12, Lat = 31, Lon = -4.9, WindSpeed = 5.04 });
+            Assert.Equal(5, Num(Parse(position), "windSpeed"));
+            Assert.Equal(5.0, Assert.Single(VoyageExport.ParseJsonl(position).Points).WindSpeed);
+        }
+
+        [Fact]
         public void FixLineCarriesToolPositionErrorNavigatorSkyAndTheReading()
         {
             var line = Parse(LogFormat.Fix(new NavigatorFix
@@ -75,11 +83,24 @@ namespace VoyageRecorder.Tests
         }
 
         [Theory]
+        [InlineData(31.13, 31.25)]
+        [InlineData(-4.9, -5.0)]
+        public void QuarterDegreeRoundsToTheNearestQuarter(double degrees, double rounded) =>
+            Assert.Equal(rounded, LogFormat.QuarterDegree(degrees));
+
+        [Theory]
         [InlineData("DeadReckoning", "dead-reckoning")]
         [InlineData("Sextant", "sextant")]
         [InlineData(null, null)]
         public void ToolNameIsLowerCaseWithDashesBetweenWords(string method, string name) =>
             Assert.Equal(name, LogFormat.ToolName(method));
+
+        [Theory]
+        [InlineData(0, 1.0)]
+        [InlineData(2, 0.5)]
+        [InlineData(20, 0.125)]
+        public void NavigatorErrorShrinksWithSkillDownToTheQuarterDegreeFloor(int skill, double error) =>
+            Assert.Equal(error, LogFormat.NavigatorError(skill));
 
         [Theory]
         [InlineData(-10, 3, false, "night")]

@@ -343,10 +343,11 @@ namespace VoyageRecorder
             }
             ParsedLog merged = new ParsedLog();
             merged.GameId = !string.IsNullOrEmpty(primary.GameId) ? primary.GameId : sidecar.GameId;
-            // The primary's world and plugins take precedence. The sidecar's are used only where
-            // the primary has none.
+            // The primary's world, plugins and Terra Incognita islands take precedence. The
+            // sidecar's are used only where the primary has none.
             merged.World = primary.World ?? sidecar.World;
             merged.Plugins = primary.Plugins ?? sidecar.Plugins;
+            merged.TerraIncognita = primary.TerraIncognita ?? sidecar.TerraIncognita;
             List<ParsedPoint> combined = new List<ParsedPoint>(primary.Points.Count + sidecar.Points.Count);
             combined.AddRange(primary.Points);
             combined.AddRange(sidecar.Points);

@@ -196,7 +196,7 @@ namespace VoyageRecorder.Tests
         [InlineData("g1", "g2", false)]
         public void SidecarMergesInTimeOrderOnlyFromTheSameGame(string game, string sidecarGame, bool merges)
         {
-            ParsedLog primary = Log(Session(game: game), Pos(1, 10, 31, -5), Pos(1, 12, 31, -5.2), Visit("port", 1, 12.5, "Gold Rock City", 1));
+            ParsedLog primary = Log(Session(game: game, terra: "{\"seed\":7}"), Pos(1, 10, 31, -5), Pos(1, 12, 31, -5.2), Visit("port", 1, 12.5, "Gold Rock City", 1));
             ParsedLog sidecar = Log(Session(game: sidecarGame), Pos(1, 11, 31, -5.1), Pos(1, 12, 31, -5.2),
                 Pos(1, 12, 31, -5.2, "race-start"), Visit("port", 1, 11.5, "Lion's Fang", 6));
             ParsedLog merged = VoyageExport.MergeSidecarLog(primary, sidecar);
@@ -210,6 +210,7 @@ namespace VoyageRecorder.Tests
             Assert.Equal(new[] { "Lion's Fang", "Gold Rock City" }, merged.Visits.Select(v => v.Port));
             Assert.Equal(new[] { 1, 6 }, merged.VisitedIslands.OrderBy(i => i));
             Assert.Equal("g1", merged.GameId);
+            Assert.Equal(7.0, Num(merged.TerraIncognita, "seed"));
         }
 
         [Fact]
@@ -332,8 +333,8 @@ namespace VoyageRecorder.Tests
 
         static ParsedLog Log(params string[] lines) => VoyageExport.ParseJsonl(string.Join("\n", lines));
 
-        static string Session(string world = "{\"kind\":\"vanilla\"}", string game = "g1") =>
-            "{\"type\":\"session\",\"game\":\"" + game + "\",\"world\":" + world + "}";
+        static string Session(string world = "{\"kind\":\"vanilla\"}", string game = "g1", string terra = null) =>
+            "{\"type\":\"session\",\"game\":\"" + game + "\",\"world\":" + world + (terra == null ? "" : ",\"terraIncognita\":" + terra) + "}";
 
         static string Pos(int day, double hour, double lat, double lon, string ev = null) =>
             "{\"type\":\"position\",\"day\":" + day + ",\"hour\":" + N(hour) + ",\"lat\":" + N(lat) + ",\"lon\":" + N(lon) +

@@ -47,6 +47,9 @@ namespace VoyageRecorder
         // Chart materials whose texture is swapped when a new chart arrives.
         static readonly List<Material> displayMaterials = new List<Material>();
 
+        // The wood and parchment materials made for each island's board, released when it is rebuilt.
+        static readonly Dictionary<int, Material[]> materialsByIsland = new Dictionary<int, Material[]>();
+
         // Every timber piece of the board, so it can all wear the same sampled wood material.
         static readonly List<Renderer> woodRenderers = new List<Renderer>();
 
@@ -124,6 +127,18 @@ namespace VoyageRecorder
             if (spawnedByIsland.TryGetValue(islandId, out existing) && existing != null)
             {
                 return;
+            }
+
+            // A destroyed board's own materials and timbers go before its island is built again.
+            Material[] previous;
+            if (materialsByIsland.TryGetValue(islandId, out previous))
+            {
+                foreach (Material mat in previous)
+                {
+                    displayMaterials.Remove(mat);
+                    if (mat != sharedTimberMaterial) UnityEngine.Object.Destroy(mat);
+                }
+                woodRenderers.RemoveAll(r => r == null);
             }
 
             GameObject holder = new GameObject("VoyageRecorderCapitalBoard");
@@ -249,6 +264,7 @@ namespace VoyageRecorder
             // The island is recorded only after the whole board is built. A throw before this
             // point leaves no entry, so the next call tries that island again.
             spawnedByIsland[islandId] = holder;
+            materialsByIsland[islandId] = new[] { wood, parchment };
         }
 
         // Any timber material worn by the port or its parent's meshes.

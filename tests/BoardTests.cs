@@ -175,6 +175,8 @@ namespace VoyageRecorder.Tests
             Host host = Open("Submit");
             SignOut(host);
             Click(host, "Sign in with GitHub");
+            // A second of frames for the device code's request, which a slow first request can need.
+            host.Play("wait 1");
             string code = Driver.DrawnTexts.Single(t => t.StartsWith("Enter the code "));
             Assert.EndsWith(" at " + TestWorld.Web.BaseUrl + "/login/device", code);
             Assert.Equal(TestWorld.Web.BaseUrl + "/login/device", Driver.OpenedUrls.Last());

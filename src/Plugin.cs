@@ -1621,7 +1621,8 @@ namespace VoyageRecorder
         /// <summary>
         /// Horizontal speed only, scaled by 1.944: a velocity of (3, 5, 4) gives 5 × 1.944 = 9.72.
         /// </summary>
-        static double Knots(Vector3 velocity) => new Vector2(velocity.x, velocity.z).magnitude * 1.944;
+        static double Knots(Vector3 velocity) =>
+            new Vector2(velocity.x, velocity.z).magnitude * LogFormat.KnotsPerMetrePerSecond;
 
         void WriteMark(string eventName, string label, Transform boat, Vector3 globe)
         {

@@ -600,7 +600,7 @@ namespace VoyageRecorder
                 double seg = Math.Sqrt(dLat * dLat + dLon * dLon);
                 if (seg < 5)
                 {
-                    distanceNm += seg * 140.0;
+                    distanceNm += seg * ChartroomCatalog.NmPerDegree;
                 }
             }
 
@@ -1254,7 +1254,7 @@ namespace VoyageRecorder
             double dist = Math.Sqrt(dLat * dLat + dLon * dLon);
             // The radius is in degrees. Islands use ReachDeg with a floor of 0.05. Other places
             // convert RadiusNm, default 3, at 140 NM per degree, so 3 NM is about 0.0214 degrees.
-            double r = place.IsIsland ? Math.Max(place.ReachDeg, 0.05) : (place.RadiusNm ?? 3) / 140.0;
+            double r = place.IsIsland ? Math.Max(place.ReachDeg, 0.05) : (place.RadiusNm ?? 3) / ChartroomCatalog.NmPerDegree;
             return dist <= r;
         }
 

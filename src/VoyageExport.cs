@@ -17,7 +17,7 @@ using System.Text;
 namespace VoyageRecorder
 {
     /// <summary>
-    /// Converts a .sailingLog JSONL recording into a Sailwind voyage JSON document (format "sailwind-voyage", version 1),
+    /// Converts a JSONL recording into a Sailwind voyage JSON document (format "sailwind-voyage", version 1),
     /// and builds race-course drafts, issue bodies and links for the voyage site.
     /// </summary>
     internal static class VoyageExport
@@ -135,10 +135,10 @@ namespace VoyageRecorder
                     {
                         log.Plugins = plugins;
                     }
-                    var ti = SimpleJson.Obj(entry, "terraIncognita");
-                    if (ti != null)
+                    var terraIncognita = SimpleJson.Obj(entry, "terraIncognita");
+                    if (terraIncognita != null)
                     {
-                        log.TerraIncognita = ti;
+                        log.TerraIncognita = terraIncognita;
                     }
                     // When this session entry is seen before any point, including right after a
                     // reset, no break is set. The first point of a log therefore never carries
@@ -401,7 +401,7 @@ namespace VoyageRecorder
             if (fromIndex.HasValue || toIndex.HasValue)
             {
                 // A missing fromIndex defaults to 0 and a missing toIndex to the last point.
-                from = Math.Max(0, Math.Min(log.Points.Count - 1, fromIndex.GetValueOrDefault()));
+                from = Math.Max(0, Math.Min(log.Points.Count - 1, fromIndex ?? 0));
                 to = Math.Max(from, Math.Min(log.Points.Count - 1, toIndex ?? log.Points.Count - 1));
                 for (int i = from; i <= to; i++)
                 {
@@ -662,15 +662,15 @@ namespace VoyageRecorder
             }
             // All four bounds must be present and strictly ordered. An empty or inverted box gives
             // null.
-            int? sLonMin = SimpleJson.Int(world, "lonMin");
-            int? sLonMax = SimpleJson.Int(world, "lonMax");
-            int? sLatMin = SimpleJson.Int(world, "latMin");
-            int? sLatMax = SimpleJson.Int(world, "latMax");
-            if (!sLonMin.HasValue || !sLonMax.HasValue || !sLatMin.HasValue || !sLatMax.HasValue)
+            int? lonMin = SimpleJson.Int(world, "lonMin");
+            int? lonMax = SimpleJson.Int(world, "lonMax");
+            int? latMin = SimpleJson.Int(world, "latMin");
+            int? latMax = SimpleJson.Int(world, "latMax");
+            if (!lonMin.HasValue || !lonMax.HasValue || !latMin.HasValue || !latMax.HasValue)
             {
                 return null;
             }
-            if (sLonMin.Value >= sLonMax.Value || sLatMin.Value >= sLatMax.Value)
+            if (lonMin.Value >= lonMax.Value || latMin.Value >= latMax.Value)
             {
                 return null;
             }
@@ -907,12 +907,12 @@ namespace VoyageRecorder
             int cursor = fromIndex;
             if (!course.AnyStart && course.Start != null)
             {
-                int sHit = FindPlaceHit(log, course.Start, fromIndex, toIndex);
-                if (sHit < 0)
+                int startHit = FindPlaceHit(log, course.Start, fromIndex, toIndex);
+                if (startHit < 0)
                 {
                     return new RaceCheckResult { Valid = false, Summary = "Stretch does not reach start (" + course.Start.Name + ")." };
                 }
-                cursor = sHit;
+                cursor = startHit;
             }
             int n = course.Checkpoints.Count;
             // In a fixed-order course each checkpoint is searched from the previous hit, so two
@@ -953,8 +953,8 @@ namespace VoyageRecorder
             // separate finish check, because the last checkpoint was already found.
             if (!course.FinishAtLastCheckpoint && course.Finish != null)
             {
-                int fHit = FindPlaceHit(log, course.Finish, cursor, toIndex);
-                if (fHit < 0)
+                int finishHit = FindPlaceHit(log, course.Finish, cursor, toIndex);
+                if (finishHit < 0)
                 {
                     return new RaceCheckResult { Valid = false, Summary = "Stretch does not reach finish (" + course.Finish.Name + ")." };
                 }

@@ -496,14 +496,14 @@ namespace VoyageRecorder
                 // is 1.
                 double depth = y / (double)Math.Max(1, h - 1);
                 byte br = (byte)Math.Round(9 + 6 * depth);
-                byte bgC = (byte)Math.Round(24 + 14 * depth);
+                byte bg = (byte)Math.Round(24 + 14 * depth);
                 byte bb = (byte)Math.Round(34 + 16 * depth);
                 int rowStart = y * w * 4;
                 for (int x = 0; x < w; x++)
                 {
                     int i = rowStart + x * 4;
                     pixels[i] = br;
-                    pixels[i + 1] = bgC;
+                    pixels[i + 1] = bg;
                     pixels[i + 2] = bb;
                     pixels[i + 3] = 255;
                 }
@@ -555,8 +555,8 @@ namespace VoyageRecorder
                 if (!showSpoilers && isl.Secret) continue;
                 if (isl.Lat < minLat - 0.6 || isl.Lat > maxLat + 0.6 ||
                     isl.Lon < minLon - 0.6 || isl.Lon > maxLon + 0.6) continue;
-                if (!ShapesByIslandNumber.TryGetValue(isl.IslandNumber, out var generators)) continue;
-                foreach (var shape in generators)
+                if (!ShapesByIslandNumber.TryGetValue(isl.IslandNumber, out var shapes)) continue;
+                foreach (var shape in shapes)
                     DrawIslandPolygon(pixels, w, h, isl.Lat, isl.Lon, shape.Ring, toX, toY, xs, ys, nodes);
             }
         }
@@ -665,9 +665,9 @@ namespace VoyageRecorder
         {
             // Density is gathered at half resolution, one bucket per 2×2 pixels, with at least
             // 32×24 buckets.
-            int buckets = Math.Max(32, w / 2);
-            int rowsB = Math.Max(24, h / 2);
-            var density = new float[buckets * rowsB];
+            int bucketCols = Math.Max(32, w / 2);
+            int bucketRows = Math.Max(24, h / 2);
+            var density = new float[bucketCols * bucketRows];
 
             // A cell's height is converted to bucket units: cell degrees to pixels by the latitude
             // scale, then halved, with a floor of 1.
@@ -692,22 +692,22 @@ namespace VoyageRecorder
                 double cLat = (cell.LatIndex + 0.5) * cellDegrees;
                 // Uses the same mapping as gx/gy before rounding, then halves it into bucket
                 // coordinates.
-                int canvasX = (int)Math.Round((padPx + (cLon - minLon) / lonSpan * innerW) * 0.5);
-                int canvasY = (int)Math.Round((padPx + (cLat - minLat) / latSpan * innerH) * 0.5);
+                int bucketX = (int)Math.Round((padPx + (cLon - minLon) / lonSpan * innerW) * 0.5);
+                int bucketY = (int)Math.Round((padPx + (cLat - minLat) / latSpan * innerH) * 0.5);
                 // Cells too far outside for their kernel to touch the grid are skipped.
-                if (canvasX < -reach || canvasY < -reach || canvasX >= buckets + reach || canvasY >= rowsB + reach)
+                if (bucketX < -reach || bucketY < -reach || bucketX >= bucketCols + reach || bucketY >= bucketRows + reach)
                     continue;
                 float count = cell.Count;
                 for (int dy = -reach; dy <= reach; dy++)
                 {
-                    int y = canvasY + dy;
-                    if (y < 0 || y >= rowsB) continue;
+                    int y = bucketY + dy;
+                    if (y < 0 || y >= bucketRows) continue;
                     int krow = (dy + reach) * kSize + reach;
-                    int drow = y * buckets;
+                    int drow = y * bucketCols;
                     for (int dx = -reach; dx <= reach; dx++)
                     {
-                        int x = canvasX + dx;
-                        if (x < 0 || x >= buckets) continue;
+                        int x = bucketX + dx;
+                        if (x < 0 || x >= bucketCols) continue;
                         // Each cell adds its count times the kernel weight; the running maximum is
                         // kept for normalising.
                         float v = density[drow + x] + count * kernel[krow + dx];
@@ -725,11 +725,11 @@ namespace VoyageRecorder
             for (int y = padPx; y < h - padPx; y++)
             {
                 // Each pixel reads the bucket at half its coordinates, clamped to the grid.
-                int sy = Math.Min(rowsB - 1, y / 2);
-                int rowBase = sy * buckets;
+                int sy = Math.Min(bucketRows - 1, y / 2);
+                int rowBase = sy * bucketCols;
                 for (int x = padPx; x < w - padPx; x++)
                 {
-                    int sx = Math.Min(buckets - 1, x / 2);
+                    int sx = Math.Min(bucketCols - 1, x / 2);
                     float raw = density[rowBase + sx];
                     // Buckets under 4% of the maximum are left transparent, so faint kernel tails
                     // do not tint the whole sea.

@@ -158,7 +158,7 @@ namespace VoyageRecorder
             return !string.IsNullOrEmpty(id) && ById.TryGetValue(id, out IslandSpec spec) ? spec : null;
         }
 
-        // --- GET /api/worlds ------------------------------------------------
+        // --- data/worlds.json -----------------------------------------------
 
         internal sealed class SiteWorld
         {
@@ -207,7 +207,7 @@ namespace VoyageRecorder
             return worlds;
         }
 
-        // --- GET /api/worlds/{key} --------------------------------------------
+        // --- data/worlds/{key}.json -------------------------------------------
 
         internal sealed class SharedVoyageEntry
         {
@@ -346,11 +346,11 @@ namespace VoyageRecorder
             foreach (object item in levels)
             {
                 Dictionary<string, object> level = item as Dictionary<string, object>;
-                double? cell = level == null ? null : SimpleJson.Num(level, "cellDegrees");
+                double? cellDegrees = level == null ? null : SimpleJson.Num(level, "cellDegrees");
                 Dictionary<string, object> cells = level == null ? null : SimpleJson.Obj(level, "cells");
                 // A level needs a positive cellDegrees and a cells object; spoilerCells is
                 // optional, so a level without cells is dropped even if it carries spoiler cells.
-                if (cell == null || cell.Value <= 0 || cells == null)
+                if (cellDegrees == null || cellDegrees.Value <= 0 || cells == null)
                 {
                     continue;
                 }
@@ -358,7 +358,7 @@ namespace VoyageRecorder
                 // max of 7 stays 7.
                 var lv = new HeatmapLevel
                 {
-                    CellDegrees = cell.Value,
+                    CellDegrees = cellDegrees.Value,
                     Max = Math.Max(1, SimpleJson.Int(level, "max") ?? 1),
                 };
                 ParseCellDict(cells, lv.Cells);
@@ -386,9 +386,9 @@ namespace VoyageRecorder
                 // "1,2,3", the lon half "2,3" fails and the cell is skipped, while signed keys
                 // such as "-3,12" pass.
                 if (!int.TryParse(pair.Key.Substring(0, comma), NumberStyles.Integer,
-                        CultureInfo.InvariantCulture, out int la)
+                        CultureInfo.InvariantCulture, out int latIndex)
                     || !int.TryParse(pair.Key.Substring(comma + 1), NumberStyles.Integer,
-                        CultureInfo.InvariantCulture, out int lo))
+                        CultureInfo.InvariantCulture, out int lonIndex))
                 {
                     continue;
                 }
@@ -399,12 +399,12 @@ namespace VoyageRecorder
                 // rather than stored.
                 if (count > 0)
                 {
-                    target.Add(new HeatmapCell { LatIndex = la, LonIndex = lo, Count = count });
+                    target.Add(new HeatmapCell { LatIndex = latIndex, LonIndex = lonIndex, Count = count });
                 }
             }
         }
 
-        // --- GET /api/courses --------------------------------------------------
+        // --- data/courses.json -------------------------------------------------
 
         internal sealed class SiteCourseSummary
         {
@@ -453,7 +453,7 @@ namespace VoyageRecorder
             return courses;
         }
 
-        // --- GET /api/courses/{id} ---------------------------------------------
+        // --- data/boards/{id}.json --------------------------------------------
 
         // One course endpoint: a known island from the table, or an arbitrary
         // coordinate with an arrival radius. `Secret` flags island endpoints that are

@@ -338,13 +338,13 @@ namespace VoyageRecorder
                 // An unparsable reply gives null, which matches no case below and ends in the
                 // generic failure. authorization_pending waits one more interval; slow_down
                 // lengthens every later wait by 5 seconds, e.g. 5 becomes 10, then 15.
-                string e2 = j != null ? SimpleJson.Str(j, "error", "") : null;
-                if (e2 == "authorization_pending")
+                string errorCode = j != null ? SimpleJson.Str(j, "error", "") : null;
+                if (errorCode == "authorization_pending")
                     continue;
-                if (e2 == "slow_down") { waitSeconds += 5; continue; }
+                if (errorCode == "slow_down") { waitSeconds += 5; continue; }
                 // expired_token and access_denied share one message; any other error uses GitHub's
                 // description when given.
-                onFinished(null, e2 == "expired_token" || e2 == "access_denied"
+                onFinished(null, errorCode == "expired_token" || errorCode == "access_denied"
                     ? "GitHub sign-in was cancelled or expired."
                     : (j != null ? SimpleJson.Str(j, "error_description", null) : null)
                         ?? "GitHub sign-in failed.");

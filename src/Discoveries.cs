@@ -27,11 +27,11 @@ namespace VoyageRecorder
         const double IsletDegrees = 0.03;
         const float NearbyMetres = 60f;
         /// <summary>
-        /// Keyed by a capital's island index. In each entry the first item is read as the
-        /// destination island index, followed by the name shown in the hint and whether the
+        /// Keyed by a capital's island index. In each entry the first item is the destination
+        /// island index, followed by the name shown in the hint and whether the
         /// destination is secret. Lookups use the island that IslandOf finds for the port.
         /// </summary>
-        static readonly Dictionary<int, (int capital, string name, bool secret)[]> PortlessByCapital = new Dictionary<int, (int, string, bool)[]>
+        static readonly Dictionary<int, (int destination, string name, bool secret)[]> PortlessByCapital = new Dictionary<int, (int, string, bool)[]>
         {
             { 1, new[] { (5, "Isle of Clear Mind", false), (6, "Lion's Fang", false), (32, "Eleann Island", true), (42, "Saffron", true) } },
             { 15, new[] { (23, "Oracle", false), (36, "Bone Isle", true) } },
@@ -193,7 +193,7 @@ namespace VoyageRecorder
 
             static MethodInfo headingDegrees;
             static FieldInfo enabled;
-            static System.Reflection.PropertyInfo saveContainer;
+            static PropertyInfo saveContainer;
             static string version;
 
             public static double HeadingDegrees(Vector3 origin, Vector3 target)
@@ -318,10 +318,10 @@ namespace VoyageRecorder
         public static PortVisit Visit(Port port, int day, double hour)
         {
             int island = IslandOf(port);
-            var port_globe = FloatingOriginManager.instance.GetGlobeCoords(port.transform);
+            var portGlobe = FloatingOriginManager.instance.GetGlobeCoords(port.transform);
             // For an unnumbered port (-1), the island coordinates repeat the port's own
             // coordinates.
-            var island_globe = island < 0 ? port_globe : FloatingOriginManager.instance.GetGlobeCoords(Refs.islands[island]);
+            var islandGlobe = island < 0 ? portGlobe : FloatingOriginManager.instance.GetGlobeCoords(Refs.islands[island]);
             // The offset is divided by 9000 for the latitude and longitude fields; a null offset
             // leaves both fields null.
             var offset = ScrambledSeas.IslandOffset(island);
@@ -331,10 +331,10 @@ namespace VoyageRecorder
                 Hour = hour,
                 Port = port.GetPortName(),
                 Island = island,
-                Lat = island_globe.z,
-                Lon = island_globe.x,
-                PortLat = port_globe.z,
-                PortLon = port_globe.x,
+                Lat = islandGlobe.z,
+                Lon = islandGlobe.x,
+                PortLat = portGlobe.z,
+                PortLon = portGlobe.x,
                 OffsetLat = offset?.z / 9000.0,
                 OffsetLon = offset?.x / 9000.0,
             };
@@ -350,19 +350,19 @@ namespace VoyageRecorder
                 Plugin.LogOnce("Missions aren't recorded: Scrambled Seas isn't installed or is off for this game.");
                 return null;
             }
-            var origin_port = mission.originPort;
-            var destination_port = mission.destinationPort;
-            var origin = FloatingOriginManager.instance.GetGlobeCoords(origin_port.transform);
+            var originPort = mission.originPort;
+            var destinationPort = mission.destinationPort;
+            var origin = FloatingOriginManager.instance.GetGlobeCoords(originPort.transform);
             var hint = new MissionHint
             {
                 Day = day,
                 Hour = hour,
-                Origin = origin_port.GetPortName(),
-                OriginIsland = IslandOf(origin_port),
+                Origin = originPort.GetPortName(),
+                OriginIsland = IslandOf(originPort),
                 OriginLat = origin.z,
                 OriginLon = origin.x,
-                Destination = destination_port.GetPortName(),
-                DestinationIsland = IslandOf(destination_port),
+                Destination = destinationPort.GetPortName(),
+                DestinationIsland = IslandOf(destinationPort),
             };
             // Only "Heading" and "Coords" produce a hint. Any other value, or an empty one, logs
             // once and records nothing.
@@ -370,12 +370,12 @@ namespace VoyageRecorder
             if (kind == "Heading")
             {
                 int points = ScrambledSeas.Points;
-                hint.Heading = LogFormat.CompassHeading(ScrambledSeas.HeadingDegrees(origin_port.transform.position, destination_port.transform.position), points);
+                hint.Heading = LogFormat.CompassHeading(ScrambledSeas.HeadingDegrees(originPort.transform.position, destinationPort.transform.position), points);
                 hint.Points = points;
             }
             else if (kind == "Coords")
             {
-                var destination = FloatingOriginManager.instance.GetGlobeCoords(destination_port.transform);
+                var destination = FloatingOriginManager.instance.GetGlobeCoords(destinationPort.transform);
                 int decimals = ScrambledSeas.Decimals;
                 hint.ApproxLat = Math.Round(destination.z, decimals);
                 hint.ApproxLon = Math.Round(destination.x, decimals);
@@ -410,8 +410,8 @@ namespace VoyageRecorder
                 // the Name field drops that prefix.
                 if (island == null || !IsTerraIsland(island)) continue;
                 var (prefab, yaw) = TerraOutline(island);
-                var globe_coords = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
-                terra.Islands.Add(new TerraIsland { Id = island.name, Name = island.name.Substring(TerraIslandPrefix.Length), Prefab = prefab, Yaw = yaw, Lat = globe_coords.z, Lon = globe_coords.x });
+                var islandGlobe = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
+                terra.Islands.Add(new TerraIsland { Id = island.name, Name = island.name.Substring(TerraIslandPrefix.Length), Prefab = prefab, Yaw = yaw, Lat = islandGlobe.z, Lon = islandGlobe.x });
             }
             return terra.Islands.Count > 0 ? terra : null;
         }
@@ -435,38 +435,36 @@ namespace VoyageRecorder
             bool terra = island.islandIndex == 0;
             // Generated islands get no scrambler offset; native ones take IslandOffset for their
             // index.
-            var offset = terra ? (Vector3?)null : ScrambledSeas.IslandOffset(island.islandIndex);
+            var offset = terra ? null : ScrambledSeas.IslandOffset(island.islandIndex);
             string prefab = null;
             int? yaw = null;
             if (terra)
             {
-                var (outline_prefab, outline_yaw) = TerraOutline(island);
-                prefab = outline_prefab;
-                yaw = outline_yaw;
+                (prefab, yaw) = TerraOutline(island);
             }
-            string raw_name = island.name;
+            string rawName = island.name;
             // For native islands, the display name is the text between the first '(' and a closing
             // ')' at the end. For example, "Isle (North)" has '(' at 5 and a length of 12, giving
             // Substring(6, 5), which is "North". A name without that shape leaves the display name
             // null.
-            int prefab_suffix = raw_name.IndexOf('(');
-            var display_name = terra ? raw_name.Substring(TerraIslandPrefix.Length) : null;
-            if (!terra && prefab_suffix >= 0 && raw_name.EndsWith(")", StringComparison.Ordinal))
-                display_name = raw_name.Substring(prefab_suffix + 1, raw_name.Length - prefab_suffix - 2);
+            int open = rawName.IndexOf('(');
+            var displayName = terra ? rawName.Substring(TerraIslandPrefix.Length) : null;
+            if (!terra && open >= 0 && rawName.EndsWith(")", StringComparison.Ordinal))
+                displayName = rawName.Substring(open + 1, rawName.Length - open - 2);
             // Lat and Lon record where the player stood, while IslandLat and IslandLon come from
             // the island's own transform.
-            var globe_coords = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
+            var islandGlobe = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
             return new LandfallVisit
             {
                 Day = day,
                 Hour = hour,
                 Source = terra ? "terra-incognita" : "native",
-                IslandId = terra ? raw_name : island.islandIndex.ToString(CultureInfo.InvariantCulture),
-                Name = display_name,
+                IslandId = terra ? rawName : island.islandIndex.ToString(CultureInfo.InvariantCulture),
+                Name = displayName,
                 Lat = playerGlobe.z,
                 Lon = playerGlobe.x,
-                IslandLat = globe_coords.z,
-                IslandLon = globe_coords.x,
+                IslandLat = islandGlobe.z,
+                IslandLon = islandGlobe.x,
                 OffsetLat = offset?.z / 9000.0,
                 OffsetLon = offset?.x / 9000.0,
                 Prefab = prefab,
@@ -478,7 +476,7 @@ namespace VoyageRecorder
         {
             // Unnumbered islands carry only their object name as the id, with no offset, prefab or
             // display name.
-            var globe_coords = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
+            var islandGlobe = FloatingOriginManager.instance.GetGlobeCoords(island.transform);
             return new LandfallVisit
             {
                 Day = day,
@@ -487,8 +485,8 @@ namespace VoyageRecorder
                 IslandId = island.name,
                 Lat = playerGlobe.z,
                 Lon = playerGlobe.x,
-                IslandLat = globe_coords.z,
-                IslandLon = globe_coords.x,
+                IslandLat = islandGlobe.z,
+                IslandLon = islandGlobe.x,
             };
         }
 
@@ -640,8 +638,8 @@ namespace VoyageRecorder
                 result = candidate;
                 // A recovery port counts only when the one Recovery.GetPort returns for this index
                 // has this candidate as its parent port.
-                var relief = Recovery.GetPort(candidate.portIndex);
-                if (relief != null && relief.parentPort == candidate)
+                var recoveryPort = Recovery.GetPort(candidate.portIndex);
+                if (recoveryPort != null && recoveryPort.parentPort == candidate)
                 {
                     if (recovery != null) return null;
                     recovery = candidate;

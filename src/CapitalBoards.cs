@@ -109,7 +109,7 @@ namespace VoyageRecorder
                 }
                 catch (Exception e)
                 {
-                    Plugin.LogOnce("Voyage Recorder could not place a capital board: " + e.ToString());
+                    Plugin.LogOnce("Voyage Recorder could not place a capital board: " + e);
                 }
             }
         }
@@ -282,16 +282,16 @@ namespace VoyageRecorder
                 : new[] { port.transform };
 
             Material fallback = null;
-            foreach (Transform piece in scan)
+            foreach (Transform root in scan)
             {
-                foreach (MeshRenderer mr in piece.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (MeshRenderer mr in root.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     if (mr == null || mr.sharedMaterials == null)
                     {
                         continue;
                     }
 
-                    string piece2 = mr.gameObject.name.ToLowerInvariant();
+                    string meshName = mr.gameObject.name.ToLowerInvariant();
                     foreach (Material mat in mr.sharedMaterials)
                     {
                         if (mat == null || mat.shader == null)
@@ -299,20 +299,21 @@ namespace VoyageRecorder
                             continue;
                         }
 
-                        string shader = mat.shader.name.ToLowerInvariant();
+                        string shaderName = mat.shader.name.ToLowerInvariant();
                         // Skip glass, water and UI shaders.
-                        if (shader.Contains("transparent") || shader.Contains("particle") ||
-                            shader.Contains("water") || shader.Contains("gui") || shader.Contains("ui/") ||
-                            shader.Contains("sprite") || shader.Contains("text"))
+                        if (shaderName.Contains("transparent") || shaderName.Contains("particle") ||
+                            shaderName.Contains("water") || shaderName.Contains("gui") ||
+                            shaderName.Contains("ui/") || shaderName.Contains("sprite") || shaderName.Contains("text"))
                         {
                             continue;
                         }
 
-                        string mat2 = mat.name.ToLowerInvariant();
-                        if ((mat2.Contains("wood") || mat2.Contains("plank") || mat2.Contains("timber") ||
-                             mat2.Contains("dock") || mat2.Contains("pier") || mat2.Contains("board")) ||
-                            (piece2.Contains("dock") || piece2.Contains("pier") || piece2.Contains("wood") ||
-                             piece2.Contains("plank")))
+                        string materialName = mat.name.ToLowerInvariant();
+                        if ((materialName.Contains("wood") || materialName.Contains("plank") ||
+                             materialName.Contains("timber") || materialName.Contains("dock") ||
+                             materialName.Contains("pier") || materialName.Contains("board")) ||
+                            (meshName.Contains("dock") || meshName.Contains("pier") || meshName.Contains("wood") ||
+                             meshName.Contains("plank")))
                         {
                             // A timber-named material or a dock mesh wins outright.
                             return mat;
@@ -322,8 +323,8 @@ namespace VoyageRecorder
                         // It is returned after the port's subtree is scanned, so in that case the
                         // parent is never searched.
                         if (fallback == null &&
-                            (mat2.Contains("crate") || mat2.Contains("barrel") || mat2.Contains("post") ||
-                             mat2.Contains("sign")))
+                            (materialName.Contains("crate") || materialName.Contains("barrel") ||
+                             materialName.Contains("post") || materialName.Contains("sign")))
                         {
                             fallback = mat;
                         }
@@ -453,7 +454,7 @@ namespace VoyageRecorder
                 }
                 catch (Exception e)
                 {
-                    Plugin.LogOnce("Voyage Recorder could not place a capital board: " + e.ToString());
+                    Plugin.LogOnce("Voyage Recorder could not place a capital board: " + e);
                 }
             }
         }

@@ -120,9 +120,9 @@ namespace VoyageRecorder
         bool LeavesStart(ChartroomCatalog.CoursePlace start, VoyageExport.ParsedPoint point,
             VoyageExport.ParsedPoint ahead, List<VoyageExport.ParsedVisit> visits, int? arrivedIsland, int? departedIsland)
         {
-            bool startIsland = start.IsIsland && start.IslandNumber.HasValue;
-            if (startIsland && departedIsland == start.IslandNumber) return true;
-            if (startIsland && arrivedIsland == start.IslandNumber) inStartPort = beenAtStart = true;
+            bool startIsIsland = start.IsIsland && start.IslandNumber.HasValue;
+            if (startIsIsland && departedIsland == start.IslandNumber) return true;
+            if (startIsIsland && arrivedIsland == start.IslandNumber) inStartPort = beenAtStart = true;
             if (departedIsland.HasValue) inStartPort = false;
             if (inStartPort) return false;
             if (!VoyageExport.PointAtPlace(point, start, visits)) return beenAtStart;

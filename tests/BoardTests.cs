@@ -1,7 +1,7 @@
 /*
- * Jobs 19-27: the Chartroom Voyages board as the player reaches it, from a capital board's backing
+ * The Chartroom Voyages board as the player reaches it, from a capital board's backing
  * (the host's activate act) with its controls clicked by their text on the stand-in GUI and the web
- * stand-in serving the site and GitHub. One test a job: the capital boards, the races and a course's
+ * stand-in serving the site and GitHub. One test each: the capital boards, the races and a course's
  * card, the world's card and featuring a scrambled world, pinning, live race tracking, the exports,
  * GitHub sign-in, the submissions signed in and signed out, and Escape/F10 closing the board.
  * The board, its client and the sign-in outlive each test's reset, so each test picks its page and

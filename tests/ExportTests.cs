@@ -1,5 +1,5 @@
 /*
- * The rules the board's jobs rest on, on small inline recordings: VoyageExport's race range and
+ * The rules the board rests on, on small inline recordings: VoyageExport's race range and
  * run validation, the track anchors a stretch is chosen between, the waypoints a new race is
  * drafted from, the course JSON and its messages, the world keys, the merge of a sidecar log; and
  * ChartPreview drawing the markers it is given and leaving secrets out unless spoilers are shown.

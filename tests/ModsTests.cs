@@ -1,5 +1,5 @@
 /*
- * The mods the recorder reads (jobs 13-18, issue 4), each job once through the plugin as the
+ * The mods the recorder reads, each once through the plugin as the
  * stand-in loader created it: Scrambled Seas' mission hints and the capitals' island hints,
  * Virtual Crew's navigator fixes and the sidecar track, Climate's settings, Windicators' wind
  * scale, and the scrambled world with Terra Incognita's islands. Then the rules they rest on: the

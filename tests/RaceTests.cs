@@ -1,5 +1,5 @@
 /*
- * Live race tracking (job 23, issue 3; the tracked race itself is BoardTests'): an any-start
+ * Live race tracking (the tracked race itself is BoardTests'): an any-start
  * race picked while not recording starts on the next reading. Then RaceTracker's own rules: the
  * start, checkpoints in order or in any order, an island reached by its port, the finish at the
  * last checkpoint, and None when nothing is new.

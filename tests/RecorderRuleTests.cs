@@ -1,5 +1,5 @@
 /*
- * The rules the recorder's jobs 1-12 rest on: the log lines LogFormat writes (and VoyageExport
+ * The rules the recorder rests on: the log lines LogFormat writes (and VoyageExport
  * reads back), IslandLandfalls' bookkeeping of which landfalls count, Plugin.AllowsPosition for
  * each recording area, the still check on timed readings, undo of the last mark, and the upgrade
  * of an old config's "Only while aboard" to a Recording area.

@@ -1,5 +1,5 @@
 /*
- * The recorder's jobs 1-12 (../shared/JOBS.md), one test each, played through the plugin as the
+ * What the recorder does, one test each, played through the plugin as the
  * stand-in loader created it: the example host's acts drive the game, and each test reads what the
  * player and a reader of the log would see - the lines written with their key fields, the game's
  * notices, the GUI's texts, the recording dot and the notice's parchment.

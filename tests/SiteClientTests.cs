@@ -1,5 +1,5 @@
 /*
- * ChartroomClient's jobs as the plugin holds it (Plugin.SiteClient), run as coroutines on the
+ * ChartroomClient's work as the plugin holds it (Plugin.SiteClient), run as coroutines on the
  * stand-in engine against the web stand-in: the catalog, course boards and world details fetched
  * and cached, IsWorldPublished from the catalog, the GitHub device sign-in's failures, an issue
  * refused before sending, signing out, aborting a request in flight, and HTTP errors reaching the

@@ -770,7 +770,7 @@ namespace VoyageRecorder
         /// </summary>
         internal string EffectiveGitHubClientId =>
             string.IsNullOrWhiteSpace(githubClientId?.Value)
-                ? "YOUR_GITHUB_OAUTH_CLIENT_ID"
+                ? ChartroomClient.DefaultGitHubClientId
                 : githubClientId.Value.Trim();
 
         /// <summary>
